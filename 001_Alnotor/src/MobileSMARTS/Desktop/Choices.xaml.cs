@@ -1,0 +1,16 @@
+using Alnotor.Warehouse;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Alnotor.MobileSMARTS.Desktop
+{
+    /// <summary>
+    /// How product data is obtained on the device.
+    /// </summary>
+    public enum ProductsMode
+    {
+        Batch,
+        Server,
+        Online
+    }
+}
