@@ -19,7 +19,6 @@ using System.Windows.Navigation;
 using Gma.QrCodeNet.Encoding.Windows.Render;
 using Microsoft.Win32;
 using Alnotor.Configuration;
-using Alnotor.Infrastructure.Forms.WPFControls;
 using Alnotor.Licensing;
 using Alnotor.Windows.Controls;
 using Alnotor.Warehouse;
@@ -68,6 +67,15 @@ namespace Alnotor.Infrastructure.Forms
 			{
 				Log.Write("Ошибка при добавлении существующей базы Mobile SMARTS", ex, Log.LogType.Error);
 				MessageBox.Show("Произошла ошибка при добавлении существующей базы: " + ex.Message, "Добавление существующей базы Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Error);
+			}
+			try
+			{
+				UpdateDBByTemplate();
+			}
+			catch (Exception ex)
+			{
+				Log.Write("Ошибка при обновлении базы Mobile SMARTS по шаблону", ex, Log.LogType.Error);
+				MessageBox.Show("Произошла ошибка при обновлении базы: " + ex.Message, "Обновление базы Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Error);
 			}
 
 			if (App.StartupInfo.AfterInstall == App.AfterInstallAction.Exit)
@@ -492,6 +500,8 @@ namespace Alnotor.Infrastructure.Forms
 		{
 			if ((adtr == null) && (App.StartupInfo.StartupType != App.ManagerStartupType.UpdateDBByTemplate))
 				return;
+			if (adtr == null)
+				adtr = new AppDescriptionTemplateReference(App.StartupInfo.TemplatePath);
 			
 			if (instance == null)
 			{
@@ -864,10 +874,10 @@ namespace Alnotor.Infrastructure.Forms
 
 				var oldSettings = SelectedInstance.Instance.CacheSettings;
 				bool needRequirements = false;
-				if (oldSettings.ServerSettings.PrintService.Enabled != resultSettings.ServerSettings.PrintService.Enabled ||
-				    oldSettings.ServerSettings.PrintService.Port != resultSettings.ServerSettings.PrintService.Port ||
-				    oldSettings.ServerSettings.DataService.UseHttps != resultSettings.ServerSettings.DataService.UseHttps ||
-				    oldSettings.ServerSettings.DataService.Port != resultSettings.ServerSettings.DataService.Port)
+				if (oldSettings.ServerSettings?.PrintService.Enabled != resultSettings.ServerSettings?.PrintService.Enabled ||
+				    oldSettings.ServerSettings?.PrintService.Port != resultSettings.ServerSettings?.PrintService.Port ||
+				    oldSettings.ServerSettings?.DataService.UseHttps != resultSettings.ServerSettings?.DataService.UseHttps ||
+				    oldSettings.ServerSettings?.DataService.Port != resultSettings.ServerSettings?.DataService.Port)
 				{
 					needRequirements = true;
 				}
@@ -1167,7 +1177,7 @@ namespace Alnotor.Infrastructure.Forms
 
 		private static bool Is3Framework()
 		{
-			return Environment.Version.Major <= 3;
+			return System.Environment.Version.Major <= 3;
 		}
 		
 		private static bool? is46available;

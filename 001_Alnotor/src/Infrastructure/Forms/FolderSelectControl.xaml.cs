@@ -1,5 +1,3 @@
-using Alnotor.Infrastructure.ValueConverters;
-
 using System.Windows;
 using System.Windows.Markup;
 using System.Windows.Controls;

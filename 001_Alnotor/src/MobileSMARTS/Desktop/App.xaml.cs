@@ -12,11 +12,8 @@ namespace Alnotor.MobileSMARTS.Desktop
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Threading;
-    using Alnotor.Collections;
     using Alnotor.Common;
     using Alnotor.Connectivity;
-    using Alnotor.DataCollection.DataAccess;
-    using Alnotor.Fs;
     using Alnotor.Infrastructure;
     using Alnotor.Warehouse;
     using Alnotor.Warehouse.Com.Security;

@@ -11,5 +11,6 @@ namespace Alnotor.MobileSMARTS.Desktop
         TXT_CSV,       
         REST,
         BITRIX,
+        FRONTOL,
     }
 }

@@ -43,9 +43,9 @@ namespace Alnotor.MobileSMARTS.Desktop.Frontol
                 converter.ProgressChanged -= ProgressChanged;
                 converter.ProgressChanged += ProgressChanged;
             }
-            // Only one conversion thread is ever started; the field is never reset, so later calls
-            // set up the synchronizer without running a download.
-            if (converterThread == null)
+            // One conversion thread at a time: while it runs, later calls set up the synchronizer
+            // without running a download.
+            if (converterThread == null || !converterThread.IsAlive)
             {
                 converterThread = new Thread(synchronizer.Download);
                 converterThread.Name = "XlsConverter";
