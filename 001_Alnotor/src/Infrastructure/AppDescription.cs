@@ -57,13 +57,6 @@ namespace Alnotor.Infrastructure
             return (AppDescription)serializer.Deserialize(stream);
         }
 
-        public void Save(string folder)
-        {
-            Directory.CreateDirectory(folder);
-            using (var stream = File.Create(Path.Combine(folder, FileName)))
-                serializer.Serialize(stream, this);
-        }
-
         public static AppDescription LoadFromFolder(string folder)
         {
             var file = Path.Combine(folder, FileName);

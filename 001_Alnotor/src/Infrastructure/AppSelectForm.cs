@@ -28,6 +28,8 @@ namespace Alnotor.Infrastructure
             list.DoubleClick += (s, e) => { DialogResult = DialogResult.OK; };
             foreach (var instance in new AppsManager().GetAppInstances(true))
                 list.Items.Add(instance);
+            if (list.Items.Count > 0)
+                list.SelectedIndex = 0;
         }
 
         /// <summary>
