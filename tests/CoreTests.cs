@@ -100,12 +100,20 @@ namespace Alnotor.Tests
             settings.SetValue("startWizard", true);
             settings.SetValue("ExchangeType", "TXT_CSV");
             settings.SetValue("count", 5);
+            settings.SetValue("frontolDatabasePassword", "");
             settings.SaveToFolder(root);
             var loaded = AppInstanceSettings.LoadFromFolder(root);
             Assert.True((bool)loaded.LocalGetValue("startWizard"));
             Assert.Equal("TXT_CSV", loaded.TryGetValue("ExchangeType", "") as string);
             Assert.Equal(5, loaded.GetValue("count"));
+            Assert.Equal("", loaded.GetValue("frontolDatabasePassword"));
             Assert.Equal("", loaded.TryGetValue("missing", ""));
+
+            // папка кэша удаленного подключения, в которую нельзя записать
+            File.WriteAllText(Path.Combine(root, "file"), "");
+            var unwritable = new AppInstance { Folder = Path.Combine(root, "file", "cache") };
+            Assert.Throws<SaveSettingsProxyCacheException>(() => unwritable.SaveSettings(new AppInstanceSettings { Mode = AppInstanceMode.RemoteServer }));
+            Assert.IsAssignableFrom<IOException>(Record.Exception(() => unwritable.SaveSettings(new AppInstanceSettings())));
         }
 
         [Fact]

@@ -107,7 +107,7 @@ namespace Alnotor.Infrastructure
             if (v == null)
                 return null;
             var type = System.Type.GetType(v.Type) ?? typeof(string);
-            return Convert.ChangeType(v.Value, type, CultureInfo.InvariantCulture);
+            return Convert.ChangeType(v.Value ?? "", type, CultureInfo.InvariantCulture);
         }
 
         public object TryGetValue(string name, object defaultValue)
