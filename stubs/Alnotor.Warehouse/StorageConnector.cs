@@ -7,7 +7,6 @@ namespace Alnotor.Warehouse
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.IO;
-    using System.Linq;
     using System.Reflection;
     using System.Xml.Serialization;
     using Alnotor.Connectivity;

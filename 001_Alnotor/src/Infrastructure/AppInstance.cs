@@ -82,8 +82,7 @@ namespace Alnotor.Infrastructure
 
         public AppInstance Clone()
         {
-            var clone = (AppInstance)MemberwiseClone();
-            return clone;
+            return (AppInstance)MemberwiseClone();
         }
 
         /// <summary>
