@@ -79,6 +79,18 @@ namespace Alnotor.Tests
         }
 
         [Fact]
+        public void RenameThroughHeldObjectsSurvivesAnotherManagersReread()
+        {
+            var id = Install(MakeTemplate(Path.Combine(root, "t.mstmpl"), "app", "1.0"), out _).Id;
+            var manager = new AppsManager();
+            var held = manager.GetAppInstances(false).FindById(id);
+            new AppsManager().GetAppInstances(true);
+            held.Name = "Новое имя";
+            manager.SaveAppInstances();
+            Assert.Equal("Новое имя", new AppsManager().GetAppInstances(true).FindById(id).Name);
+        }
+
+        [Fact]
         public void EachModeFallsInOneGroupAndValuesKeepTheirTypes()
         {
             var cases = new[]
@@ -95,6 +107,9 @@ namespace Alnotor.Tests
                 Assert.Equal(group == "local", s.LocalServerMode);
                 Assert.Equal(group == "remote", s.RemoteServerMode);
             }
+            // подключение без настроек сервера остается удаленным после сохранения и загрузки
+            new AppInstanceSettings { Mode = AppInstanceMode.ConnectionSettings, ServerSettings = null }.SaveToFolder(root);
+            Assert.True(AppInstanceSettings.LoadFromFolder(root).RemoteServerMode);
 
             var settings = new AppInstanceSettings();
             settings.SetValue("startWizard", true);
@@ -103,6 +118,7 @@ namespace Alnotor.Tests
             settings.SetValue("frontolDatabasePassword", "");
             settings.SaveToFolder(root);
             var loaded = AppInstanceSettings.LoadFromFolder(root);
+            Assert.True(loaded.LocalServerMode);
             Assert.True((bool)loaded.LocalGetValue("startWizard"));
             Assert.Equal("TXT_CSV", loaded.TryGetValue("ExchangeType", "") as string);
             Assert.Equal(5, loaded.GetValue("count"));

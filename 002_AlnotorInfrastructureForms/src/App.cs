@@ -78,6 +78,8 @@ namespace Alnotor.Infrastructure.Forms
 				}
 			}
 			var app = new App();
+			// необработанная ошибка в окне показывается, как в панели управления, и программа работает дальше
+			app.DispatcherUnhandledException += Alnotor.MobileSMARTS.Desktop.App.app_DispatcherUnhandledException;
 			var window = new MainWindow();
 			if (StartupInfo.AfterInstall == AfterInstallAction.Exit)
 				return;

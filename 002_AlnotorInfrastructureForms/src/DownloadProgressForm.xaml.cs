@@ -18,6 +18,8 @@ namespace Alnotor.Infrastructure.Forms
 			InitializeComponent();
 			client.DownloadProgressChanged += (s, e) => progressBar.Value = e.ProgressPercentage;
 			client.DownloadFileCompleted += Client_DownloadFileCompleted;
+			// закрытие окна отменяет загрузку
+			Closed += (s, e) => client.CancelAsync();
 		}
 
 		public string ServerPath { get; set; }

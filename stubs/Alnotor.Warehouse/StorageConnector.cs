@@ -1,6 +1,7 @@
 // Stand-in for the platform's storage library (Alnotor.Warehouse) and the database server behind it:
 // the products, users, groups and warehouses of a database are kept in one file, Storage.xml, in its folder,
-// so what is uploaded is what is read back. The device upload is not rebuilt: no device is ever found.
+// so what is uploaded is what is read back. The device is not rebuilt: it stands in as the folder Device in the
+// platform folder, and the upload to it copies the database's Storage.xml there.
 namespace Alnotor.Warehouse
 {
     using System;
@@ -188,18 +189,21 @@ namespace Alnotor.Warehouse
                 return (StorageData)serializer.Deserialize(stream);
         }
 
-        private void Save(StorageData data)
+        private void Save(StorageData data, string path = null)
         {
-            using (var stream = File.Create(StoragePath))
+            using (var stream = File.Create(path ?? StoragePath))
                 serializer.Serialize(stream, data);
         }
 
         /// <summary>
-        /// Прямая выгрузка базы на подключенный ТСД
+        /// Прямая выгрузка базы на подключенный ТСД (здесь - в папку Device платформы)
         /// </summary>
         public void UploadBase()
         {
-            throw new InvalidOperationException("Не найдено подключенное устройство");
+            var data = Load();
+            var device = Path.Combine(FolderInfo.PlatformDir, "Device");
+            Directory.CreateDirectory(device);
+            Save(data, Path.Combine(device, StorageData.FileName));
         }
 
         /// <summary>

@@ -48,6 +48,10 @@ namespace Alnotor.Infrastructure
 
         public AppInstanceMode Mode { get; set; } = AppInstanceMode.ConnectionSettings;
 
+        /// <summary>
+        /// Настройки локального сервера; null (подключение к удаленному) сохраняется как пустой элемент
+        /// </summary>
+        [XmlElement(IsNullable = true)]
         public MainServerSettings ServerSettings { get; set; } = new MainServerSettings();
 
         /// <summary>

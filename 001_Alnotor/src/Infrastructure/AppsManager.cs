@@ -6,7 +6,8 @@ namespace Alnotor.Infrastructure
     using System.Xml.Serialization;
 
     /// <summary>
-    /// Реестр баз Mobile SMARTS этого ПК (файл в папке платформы, общий кэш для всех экземпляров)
+    /// Реестр баз Mobile SMARTS этого ПК (файл в папке платформы). Каждый экземпляр держит свой список:
+    /// перечитывание реестра другим экземпляром не подменяет объекты, которые правит и сохраняет этот
     /// </summary>
     public class AppsManager
     {
@@ -14,8 +15,8 @@ namespace Alnotor.Infrastructure
 
         private static readonly object lockObj = new object();
         private static readonly XmlSerializer serializer = new XmlSerializer(typeof(AppInstanceCollection));
-        private static AppInstanceCollection cache;
-        private static string cachePath;
+        private AppInstanceCollection cache;
+        private string cachePath;
 
         private static string RegistryPath
         {

@@ -36,7 +36,9 @@ namespace Alnotor.Infrastructure
 
         public static string GetPlatformLogsDir()
         {
-            return Path.Combine(PlatformDir, "Logs");
+            var dir = Path.Combine(PlatformDir, "Logs");
+            Directory.CreateDirectory(dir);
+            return dir;
         }
 
         public static string GetPlatformLicenseDir()

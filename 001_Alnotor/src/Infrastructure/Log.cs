@@ -27,7 +27,7 @@ namespace Alnotor
             {
                 try
                 {
-                    Directory.CreateDirectory(FolderInfo.GetPlatformLogsDir());
+                    FolderInfo.GetPlatformLogsDir();
                     return true;
                 }
                 catch
@@ -60,9 +60,7 @@ namespace Alnotor
                     ex != null && message != null ? ": " : "", ex);
                 lock (lockObj)
                 {
-                    var dir = FolderInfo.GetPlatformLogsDir();
-                    Directory.CreateDirectory(dir);
-                    File.AppendAllText(Path.Combine(dir, "Alnotor.log"), line + System.Environment.NewLine);
+                    File.AppendAllText(Path.Combine(FolderInfo.GetPlatformLogsDir(), "Alnotor.log"), line + System.Environment.NewLine);
                 }
             }
             catch

@@ -826,7 +826,7 @@ namespace Alnotor.MobileSMARTS.Desktop
             catch { }
         }
 
-        private static void app_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        public static void app_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
             // The log is written only when initialized, because this handler can run before
             // logging is set up.
