@@ -15,11 +15,17 @@ namespace Alnotor.MobileSMARTS.Desktop
     /// </summary>
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// Подсчет товаров Frontol вернулся: до этого его запрос занимает соединение, и загрузку товаров начинать нельзя
+        /// </summary>
+        private bool productsCounted;
+
         public MainWindow()
         {
             InitializeComponent();
             App.OnRefresh += (s, e) => Dispatcher.Invoke(Reload);
-            Reload();
+            // данные (и вход через App.Connector) читаются, когда окно показано, то есть после App.OnStartup
+            Loaded += (s, e) => Reload();
         }
 
         private static Visibility VisibleIf(bool visible)
@@ -40,6 +46,7 @@ namespace Alnotor.MobileSMARTS.Desktop
             instanceText.Text = App.AppInstanceText;
             appText.Text = App.AppDescriptionText;
             versionsLink.Visibility = VisibleIf(App.VersionsLinkAvaible);
+            exchangeText.Text = "Режим обмена: " + ExchangeModeText();
 
             var platforms = new[]
             {
@@ -61,10 +68,39 @@ namespace Alnotor.MobileSMARTS.Desktop
                 var frontol = FrontolHelper.Instance;
                 frontolConnectionText.Text = (frontol.Connected ? "Подключено к базе Frontol: " : "Нет подключения к базе Frontol: ") + frontol.GetconnectString();
                 frontolProductsText.Text = frontol.Connected
-                    ? frontol.GetProductsInfoString(() => Dispatcher.Invoke(() => frontolProductsText.Text = frontol.GetProductsInfoString(null)))
+                    ? frontol.GetProductsInfoString(() => Dispatcher.Invoke(() =>
+                    {
+                        frontolProductsText.Text = frontol.GetProductsInfoString(null);
+                        productsCounted = true;
+                        grabProductsButton.IsEnabled = true;
+                    }))
                     : "";
-                grabProductsButton.IsEnabled = frontol.Connected;
+                grabProductsButton.IsEnabled = frontol.Connected && productsCounted;
             }
+        }
+
+        /// <summary>
+        /// Режим обмена по признакам App: для 1С - строка соединения или что база не подключена, для своей 1С - папка базы
+        /// </summary>
+        private static string ExchangeModeText()
+        {
+            if (App.OneCMode)
+                return "1С, строка соединения: " + App.GetOneCConnectionInfo(true).ConnectionString;
+            if (App.AppSettings.TryGetValue("ExchangeType", "") as string == ConnectionType.OneC.ToString())
+                return "1С, база 1С не подключена";
+            if (App.SelfOneCMode)
+                return "собственная база 1С в папке " + App.Get1CBaseFolder();
+            if (App.OleComMode)
+                return "1С через OLE/COM";
+            if (App.RESTMode)
+                return "REST";
+            if (App.BitrixMode)
+                return "1С-Битрикс";
+            if (App.FrontolMode)
+                return "Frontol";
+            if (App.XlsCsvMode)
+                return "файлы Excel и CSV";
+            return "не выбран";
         }
 
         private void Versions_Click(object sender, RoutedEventArgs e)

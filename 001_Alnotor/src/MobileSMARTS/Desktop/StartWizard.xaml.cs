@@ -40,6 +40,12 @@ namespace Alnotor.MobileSMARTS.Desktop
                 MessageBox.Show("Выберите тип обмена.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
+            // подключение к Frontol читает сервер как «адрес:порт»
+            if (SelectedType == ConnectionType.FRONTOL && !frontolHostBox.Text.Contains(":"))
+            {
+                MessageBox.Show("Укажите сервер базы Frontol с портом: адрес:порт.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             var settings = App.Instance.GetSettings();
             settings.SetValue("ExchangeType", SelectedType.ToString());
             if (SelectedType == ConnectionType.FRONTOL)
