@@ -37,10 +37,11 @@ namespace Alnotor.MobileSMARTS.Desktop.Frontol
             var settings = App.Instance.GetSettings();
             string s = (string)settings.GetValue("frontolHostAndPort");
             if (s == null) return false;
-            // The setting must hold "host:port"; a value without a colon makes ss[1] throw here,
-            // outside the try below.
+            // The setting must hold "host:port"; a value without a colon leaves the helper
+            // unconnected, like a missing setting.
             string[] ss = s.Split(':');
             this.DatabaseHost = ss[0];
+            if (ss.Length < 2) return false;
             this.DatabasePort = ss[1];
 
             string dbFile = (string)settings.GetValue("frontolDatabaseFile");
@@ -110,7 +111,20 @@ namespace Alnotor.MobileSMARTS.Desktop.Frontol
         {
             this.feedback = feedback;
             this.processingEnded = onProcessingEnded;
-            Thread thread = new Thread(GrabProductsInternal);
+            // An error of the read or of an upload ends the processing with its message; what was
+            // read is not committed, since the commit replaces all products.
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    GrabProductsInternal();
+                }
+                catch (Exception ex)
+                {
+                    feedback.Invoke(ex.Message);
+                    processingEnded.Invoke();
+                }
+            });
             thread.Name = "asyncRequest";
             thread.IsBackground = true;
             thread.Start();
@@ -252,6 +266,7 @@ namespace Alnotor.MobileSMARTS.Desktop.Frontol
             if (this._provider == null)
             {
                 this._prodInfo = "Нет соединения с базой";
+                if (infoRequestComplete != null) infoRequestComplete.Invoke();
                 return;
             }
             // Counts leaf rows without the deleted filter, so it may differ from what GrabProducts
