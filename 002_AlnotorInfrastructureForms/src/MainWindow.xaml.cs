@@ -295,23 +295,28 @@ namespace Alnotor.Infrastructure.Forms
 			}
 
 			ProgressForm.OpenInThread(true);
-			TemplateInstallCallbacks callbacks;
-			if (adtrNew.InstallByTemplate(tempApp, settings, ProgressForm.InstallationProcessCallBack, out callbacks))
+			try
 			{
-				this.ProcessRequirements(tempApp);
-				manager.AddInstance(tempApp);
-				tempApp.SaveSettings(settings);
-				
-				if (callbacks != null)
-					callbacks.OnAfterInstall(tempApp, settings, false);
+				TemplateInstallCallbacks callbacks;
+				if (adtrNew.InstallByTemplate(tempApp, settings, ProgressForm.InstallationProcessCallBack, out callbacks))
+				{
+					this.ProcessRequirements(tempApp);
+					manager.AddInstance(tempApp);
+					tempApp.SaveSettings(settings);
+					
+					if (callbacks != null)
+						callbacks.OnAfterInstall(tempApp, settings, false);
+				}
+				else
+				{
+					ProgressForm.CloseInThread();
+					MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
+				}
 			}
-			else
+			finally
 			{
 				ProgressForm.CloseInThread();
-				MessageBox.Show("Установка отменена правилами шаблона.\r\nПодробнее см. в логе", "Установка базы MobileSMARTS", MessageBoxButton.OK, MessageBoxImage.Warning);
 			}
-			
-			ProgressForm.CloseInThread();
 		}
 
 		private AppDescriptionTemplateReference GetSameInstalledTemplate(AppDescriptionTemplateReference adtrNew)
@@ -523,8 +528,15 @@ namespace Alnotor.Infrastructure.Forms
 			
 			string resultMessage = "";
 			Mouse.OverrideCursor = Cursors.Wait;
-			bool success = adtr.UpdateByTemplate(instance, true, false, null, out resultMessage);
-			Mouse.OverrideCursor = null;
+			bool success;
+			try
+			{
+				success = adtr.UpdateByTemplate(instance, true, false, null, out resultMessage);
+			}
+			finally
+			{
+				Mouse.OverrideCursor = null;
+			}
 			
 			if (success)
 				MessageBox.Show(string.Format("База данных Mobile SMARTS обновлена!\r\n{0}", resultMessage), "Обновление базы данных Mobile SMARTS", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1744,11 +1756,15 @@ namespace Alnotor.Infrastructure.Forms
 			MemoryStream memoryStream = new MemoryStream();
 			renderer.WriteToStream(code.Matrix, Gma.QrCodeNet.Encoding.Windows.Render.ImageFormatEnum.JPEG, memoryStream, new Point(96,96));
 			
-			System.Drawing.Bitmap Bmp = new System.Drawing.Bitmap(System.Drawing.Image.FromStream(memoryStream), new System.Drawing.Size(200, 200));
+			var image = System.Drawing.Image.FromStream(memoryStream);
+			System.Drawing.Bitmap Bmp = new System.Drawing.Bitmap(image, new System.Drawing.Size(200, 200));
 			
 			var fileName = Path.Combine(Path.GetTempPath(), SelectedInstance.Instance.AppId+".png");
 			
 			Bmp.Save(fileName, ImageFormat.Png);
+			Bmp.Dispose();
+			image.Dispose();
+			memoryStream.Dispose();
 			
 			// отдаем как файл
 			Process.Start(new ProcessStartInfo(fileName));
@@ -1775,6 +1791,7 @@ namespace Alnotor.Infrastructure.Forms
 						{
 							key.SetValue("HideAllUpdateInformation", 1, RegistryValueKind.DWord);
 							key.Flush();
+							key.Close();
 						}
 					}
 					catch (Exception ex)
@@ -1797,6 +1814,7 @@ namespace Alnotor.Infrastructure.Forms
 							{
 								key.SetValue("HideUpdateForVersion", NewVersionInfo.Version.ToString(), RegistryValueKind.String);
 								key.Flush();
+								key.Close();
 							}
 						}
 						catch (Exception ex)
@@ -1837,6 +1855,7 @@ namespace Alnotor.Infrastructure.Forms
 						string keyName = $"HideUpdateDB_{inst.Instance.Id}";
 						key.SetValue(keyName, hideValue, RegistryValueKind.String);
 						key.Flush();
+						key.Close();
 					}
 				}
 				catch (Exception ex)
