@@ -619,7 +619,6 @@ namespace Alnotor.Infrastructure.Forms
 				if (SelectedInstance == null || SelectedInstance.Instance == null)
 					return ""; 
 				string connectionString = SelectedInstance.Instance.ConnectionString;
-				var connections = SelectedInstance.Instance.GetAllConnectionStrings();
 				string qrString = connectionString;
 			
 				try
@@ -965,7 +964,7 @@ namespace Alnotor.Infrastructure.Forms
 				{
 					try
 					{
-						var appDesc = resInstance.GetAppDescription();
+						resInstance.GetAppDescription();
 					}
 					catch
 					{
@@ -1450,7 +1449,7 @@ namespace Alnotor.Infrastructure.Forms
 						if (Path.GetExtension(dform.DownloadPath)==".mstmpl")
 						{
 							AppDescriptionTemplateReference t = new AppDescriptionTemplateReference(dform.DownloadPath);
-							var tmplPath = this.CopyTemplate(dform.DownloadPath, t.AppDescription.AppVersion);
+							this.CopyTemplate(dform.DownloadPath, t.AppDescription.AppVersion);
 							this.UpdateDB(inst, t);
 							inst.UpdateAvailable = false;
 						}

@@ -73,7 +73,7 @@ namespace Alnotor.Infrastructure.Forms
         private void tb_Keydown(object sender, KeyEventArgs e)
         {
             if (!(sender is TextBox)) return;
-            if (e.Key == Key.Return || e.Key == Key.Return)
+            if (e.Key == Key.Return)
             {
                 var binding = (sender as TextBox).GetBindingExpression(TextBox.TextProperty);
                 if (binding != null) binding.UpdateSource();

@@ -163,12 +163,12 @@ namespace Alnotor.MobileSMARTS.Desktop
                     var f = new Infrastructure.AppSelectForm();
                     // A Windows Forms dialog, shown before any WPF window exists. Cancel returns
                     // null, and Main then stops with an error message.
-                    var dlg = ((System.Windows.Forms.Form)f).ShowDialog();
+                    var dlg = f.ShowDialog();
                     if (dlg == System.Windows.Forms.DialogResult.OK)
                         return f.SelectedAppInstance;
                     else
                         return null;
-                };
+                }
             }
             catch
             {
@@ -259,7 +259,7 @@ namespace Alnotor.MobileSMARTS.Desktop
                         {
                             // Namespaces of IConnector types are added once each, so serialization
                             // also searches them.
-                            if ((typeof(IConnector).IsAssignableFrom(type)))
+                            if (typeof(IConnector).IsAssignableFrom(type))
                             {
                                 if (!SerializationContext.TryOutNamespaces.Contains(type.Namespace))
                                     SerializationContext.TryOutNamespaces.Add(type.Namespace);
