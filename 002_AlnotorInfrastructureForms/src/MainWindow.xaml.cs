@@ -5,7 +5,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
@@ -23,8 +22,6 @@ using Alnotor.Licensing;
 using Alnotor.Windows.Controls;
 using Alnotor.Warehouse;
 using Gma.QrCodeNet.Encoding;
-using Gma.QrCodeNet.Encoding.Windows;
-using Gma.QrCodeNet.Encoding.Windows.WPF;
 using System.Drawing.Imaging;
 using System.Text;
 

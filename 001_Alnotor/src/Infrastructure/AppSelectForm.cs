@@ -1,6 +1,5 @@
 namespace Alnotor.Infrastructure
 {
-    using System;
     using System.Windows.Forms;
 
     /// <summary>

@@ -3,11 +3,9 @@ namespace Alnotor.MobileSMARTS.Desktop
     using System;
     using System.Drawing.Imaging;
     using System.IO;
-    using System.Linq;
     using System.Reflection;
     using System.Resources;
     using System.Text;
-    using System.Threading;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
@@ -17,7 +15,6 @@ namespace Alnotor.MobileSMARTS.Desktop
     using Alnotor.Infrastructure;
     using Alnotor.Warehouse;
     using Alnotor.Warehouse.Com.Security;
-    using Clr = System.Windows.Media;
 
     /// <summary>
     /// Логика взаимодействия для App.xaml

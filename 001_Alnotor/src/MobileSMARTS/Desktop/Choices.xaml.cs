@@ -1,7 +1,3 @@
-using Alnotor.Warehouse;
-using System.Windows;
-using System.Windows.Controls;
-
 namespace Alnotor.MobileSMARTS.Desktop
 {
     /// <summary>

@@ -2,13 +2,9 @@ namespace Alnotor.MobileSMARTS.Desktop
 {
     using System.Linq;
     using System.Windows;
-    using System.Windows.Controls;
     using System.Windows.Interop;
     using System.Windows.Media.Imaging;
     using Alnotor.MobileSMARTS.Desktop.Frontol;
-    using Alnotor.MobileSMARTS.Desktop.ViewModels;
-    using Alnotor.Warehouse;
-    using Microsoft.Win32;
 
     /// <summary>
     /// Главное окно панели управления базы: база и приложение, устройства, пользователи и склады, обмен по режиму

@@ -1,7 +1,5 @@
 namespace Alnotor.Windows.Controls
 {
-    using System.Runtime.CompilerServices;
-
     /// <summary>
     /// Implemented by controls that expose a single selected item.
     /// </summary>

@@ -1,10 +1,8 @@
-using Alnotor.Infrastructure;
 using Alnotor.Warehouse;
 using FrontolLib;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using System.Windows;
 
 namespace Alnotor.MobileSMARTS.Desktop.Frontol
 {
